@@ -1,0 +1,7 @@
+namespace DeviceService.Device
+{
+    public enum EnumPLCType
+    {
+        YH
+    }
+}
