@@ -156,6 +156,7 @@ namespace DeviceService.Handshake
                                             }
                                         }
                                         pointValueString = string.Join("", pointKey[i].OrderBy(o => o.Key).ToDictionary(o => o.Key, p => p.Value).Values);
+                                        device.Value[i] = pointValueString;
                                     }
                                     break;
                             }
