@@ -20,11 +20,15 @@ namespace DeviceService.Tests
             plc.Memory["R00003"] = 2;
             plc.Memory["R00010"] = 65;
             plc.Memory["R00011"] = 66;
+            plc.Memory["X0012"] = 1;
+            plc.Memory["R00021"] = 2;
             List<Device.Device> devices = new List<Device.Device>
             {
                 new Device.Device { IO_Address = "M0000", DataType = 0, Length = 4, Step = 1 },
                 new Device.Device { IO_Address = "R00000", DataType = 1, Length = 2, Step = 2, Byte = 2 },
-                new Device.Device { IO_Address = "R00010", DataType = 2, Length = 1, Step = 2 }
+                new Device.Device { IO_Address = "R00010", DataType = 2, Length = 1, Step = 2 },
+                new Device.Device { IO_Address = "X0010", DataType = 0, Length = 2, Step = 2 },
+                new Device.Device { IO_Address = "R00020", DataType = 2, Length = 2, Step = 1 }
             };
             MoreDeviceRead reader = new MoreDeviceRead(devices, "127.0.0.1", 15001, "01");
             List<Device.Device> completed = null;
@@ -38,6 +42,8 @@ namespace DeviceService.Tests
             Assert.Equal(new Dictionary<string, string> { { "M0000", "0" }, { "M0001", "1" }, { "M0002", "0" }, { "M0003", "0" } }, devices[0].AddressValue);
             Assert.Equal(new Dictionary<string, string> { { "R00000", "12345678" }, { "R00002", "00020001" } }, devices[1].AddressValue);
             Assert.Equal(new[] { "00410042" }, devices[2].Value);
+            Assert.Equal(new Dictionary<string, string> { { "X0010", "00" }, { "X0012", "10" } }, devices[3].AddressValue);
+            Assert.Equal(new[] { "0000", "0002" }, devices[4].Value);
         }
 
         [Fact]

@@ -117,13 +117,13 @@ namespace DeviceService.Handshake
                                     device.Value = new string[device.Length];
                                     device.AddressValue = new Dictionary<string,string>();
                                     pointValueString = string.Join("", pointValue.OrderBy(o => o.Key).ToDictionary(o => o.Key, p => p.Value).Values);
-                                    for (int i = 0; i < device.Value.Length; i += device.Step)
+                                    for (int i = 0; i < device.Value.Length; i++)
                                     {
                                         if (pointValueString.Length >= (i * device.Step + device.Step))
                                         {
                                             device.Value[i] = pointValueString.Substring(i * device.Step, device.Step);
                                         }
-                                        device.AddressValue.Add("M" + string.Format("{0:0000}", int.Parse(device.IO_Address.Substring(device.IO_Address.Length - 4, 4)) + i * device.Step), device.Value[i].ToString());
+                                        device.AddressValue.Add(device.IO_Address.Substring(0, device.IO_Address.Length - 4) + string.Format("{0:0000}", int.Parse(device.IO_Address.Substring(device.IO_Address.Length - 4, 4)) + i * device.Step), device.Value[i].ToString());
                                     }
                                     break;
                                 case 1:
@@ -150,9 +150,9 @@ namespace DeviceService.Handshake
                                         pointKey[i] = new Dictionary<string, string>();
                                         for (int j = 0; j < device.Step; j++)
                                         {
-                                            if (i * 2 + j < pointValue.Count)
+                                            if (i * device.Step + j < pointValue.Count)
                                             {
-                                                pointKey[i].Add(pointValue.Keys.ElementAt(i * 2 + j), pointValue.Values.ElementAt(i * 2 + j));
+                                                pointKey[i].Add(pointValue.Keys.ElementAt(i * device.Step + j), pointValue.Values.ElementAt(i * device.Step + j));
                                             }
                                         }
                                         pointValueString = string.Join("", pointKey[i].OrderBy(o => o.Key).ToDictionary(o => o.Key, p => p.Value).Values);
